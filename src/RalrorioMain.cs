@@ -74,9 +74,9 @@ namespace WebEcs
 			ieDriver.InitializeCaptureLog(XmlCaptureWriter);
 
 			WriteCaptureFile("Initializing Web Script", 0);
-			// Only the built-in defaults apply here, since InitializeWebScript is not called, so
-			// the script file's overrides are never read.
+			// The site script's tags override the built-in defaults.
 			webScript = new WebScript();
+			webScript.InitializeWebScript();
 			
 			// The download path is later joined to bare file names by plain concatenation, so it
 			// has to end with a path separator.

@@ -75,8 +75,7 @@ namespace WebEcs
 
 		/// <summary>
 		/// Tags are compared by name and read as element text; unknown tags are ignored, and the
-		/// transfer, home and remit-file URLs are not among the tags handled, so they keep their
-		/// defaults.
+		/// remit-file URL is not among the tags handled, so it keeps its default.
 		/// </summary>
 		public void ProcessXmlElement(XmlTextReader xtrReader)
 		{
@@ -89,6 +88,16 @@ namespace WebEcs
 			{
 				xtrReader.Read();
 				sDownloadDirectory = xtrReader.ReadString();
+			}
+			if (xtrReader.Name == RALRORIO_FILE_TRANSFER_URL)
+			{
+				xtrReader.Read();
+				sRalrorioFileTransferUrl = xtrReader.ReadString();
+			}
+			if (xtrReader.Name == RALRORIO_HOME_URL)
+			{
+				xtrReader.Read();
+				sRalrorioHomeUrl = xtrReader.ReadString();
 			}
 			if (xtrReader.Name == RALRORIO_WEB_MAILBOX_URL)
 			{
