@@ -55,8 +55,7 @@ namespace WebEcs
 
 		public void InitializeWebScript()
 		{
-			// With no script file the defaults above stay in use; the reader is never closed, so
-			// the file stays open until collection.
+			// With no script file the defaults above stay in use.
 			if (File.Exists(RALRORIO_SCRIPT_FILE))
 			{
 				XmlTextReader xtrReader = new XmlTextReader(RALRORIO_SCRIPT_FILE);
@@ -70,6 +69,7 @@ namespace WebEcs
 						ProcessXmlElement(xtrReader);
 					}
 				}
+				xtrReader.Close();
 			}
 		}
 
