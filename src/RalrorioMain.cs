@@ -31,7 +31,7 @@ namespace WebEcs
 		private string sDownloadFrom = "";
 		private string sDownloadThru = "";
 		private bool bDeleteFiles = true;
-		private System.Collections.ArrayList alFileTypes = new System.Collections.ArrayList();
+		private ArrayList alFileTypes = new ArrayList();
 		
 		public RalrorioMain()
 		{
@@ -101,7 +101,7 @@ namespace WebEcs
 				new CheckForUserAbort(this, ieDriver);
 
 				// open a new thread to get login screen window for the auto dialog login
-				AutoDialog.AutoLogin autoLogin = new AutoLogin(this, ieDriver, sUserId, sPassword);
+				AutoLogin autoLogin = new AutoLogin(this, ieDriver, sUserId, sPassword);
 				
 				NavigateToWebsite();
 				// Waits on the separate login thread; the page is only checked after this, so
