@@ -250,14 +250,12 @@ namespace WebEcs
 		{
 			try
 			{
-				string sPage = ieDriver.GetLocationName();
-
 				WriteActivityFile("Navigating to URL " + webScript.sRalrorioFileTransferUrl);
 				WriteCaptureFile("Navigating to URL " + webScript.sRalrorioFileTransferUrl, 0);
 				ieDriver.NavigateToUrl(webScript.sRalrorioFileTransferUrl, true);
 				Thread.Sleep(1000);
 
-				//// check for 'This page cannot be displayed' error
+				// check for 'This page cannot be displayed' error
 				if (CheckForUrlNotRetrievedError(ieDriver, webScript.sRalrorioFileTransferUrl))
 				{
 					return false;
@@ -353,8 +351,7 @@ namespace WebEcs
 							WriteActivityFile("Remittance file '" + sDownloadFilename 
 								+ "' downloaded");					
 							iFilesDownloaded++;
-							WriteCaptureFile("" +
-								iFilesDownloaded + 
+							WriteCaptureFile(iFilesDownloaded + 
 								" Files have now been downloaded", 0);
 							Thread.Sleep(2000);
 							
